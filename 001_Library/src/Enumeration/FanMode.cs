@@ -1,0 +1,10 @@
+namespace Library.Enumeration
+{
+    public enum FanMode
+    {
+        UNKNOWN,
+        AUTO_HARDWARE,
+        AUTO_SOFTWARE,
+        MANUAL
+    }
+}

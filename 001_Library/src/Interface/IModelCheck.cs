@@ -1,0 +1,9 @@
+namespace Library.Interface
+{
+    public interface IModelCheck
+    {
+        bool IsJALNOVEX { get; }
+        bool IsModelSupport { get; }
+        bool IsReady { get; }
+    }
+}
