@@ -18,7 +18,7 @@ namespace Library.Hardware.RTX30
 {
     public class iCX3Ctrl : II2cDevice2, II2cDevice
     {
-        private enum Command : byte
+        private enum Command
         {
             RgbOledMode = 0x31,
             IDMode = 0x32,
@@ -2081,6 +2081,7 @@ namespace Library.Hardware.RTX30
 
         private void WaitCommand()
         {
+            Thread.Sleep(5);
         }
 
         public bool SaveNowProfile()
@@ -2201,13 +2202,28 @@ namespace Library.Hardware.RTX30
             return ret;
         }
 
+        private Dictionary<Command, int[]> _speedRanges = new Dictionary<Command, int[]>();
+
         private void initialSpeedRange()
         {
+            _speedRanges[Command.Breathing] = new[] { BreathingMin, BreathingMax, BreathingDef };
+            _speedRanges[Command.Rainbow] = new[] { RainbowMin, RainbowMax, RainbowDef };
+            _speedRanges[Command.Pulse] = new[] { PulseMin, PulseMax, PulseDef };
+            _speedRanges[Command.RainbowWave] = new[] { RainbowWaveMin, RainbowWaveMax, RainbowWaveDef };
+            _speedRanges[Command.Wave] = new[] { WaveMin, WaveMax, WaveDef };
+            _speedRanges[Command.Star] = new[] { StarMin, StarMax, StarDef };
+            _speedRanges[Command.ColorStack] = new[] { ColorStackMin, ColorStackMax, ColorStackDef };
         }
 
+        /// <summary>
+        /// Gives the cycle-time range of the effect whose command byte is cmd, and false for any
+        /// other byte or before the speed table is set up.
+        /// </summary>
         public bool GetSpeedRange(byte cmd, out int min, out int max, out int def)
         {
             min = max = def = 0;
+            if (!_speedRanges.TryGetValue((Command)cmd, out var range)) return false;
+            min = range[0]; max = range[1]; def = range[2];
             return true;
         }
 

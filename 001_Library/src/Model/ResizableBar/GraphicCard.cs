@@ -24,6 +24,8 @@ namespace Library.Model.ResizableBar
         /// 是否为EVGA
         /// </summary>
         public bool IsEVGA { get; private set; }
+
+        public bool IsJALNOVEX => IsEVGA;
         /// <summary>
         /// 型号名称
         /// </summary>
@@ -424,16 +426,16 @@ namespace Library.Model.ResizableBar
                 // 0xC0000 is the legacy video option ROM area, and 0xAA55 is the standard option
                 // ROM signature. A signature there suggests the card was started in legacy (CSM)
                 // mode.
-                if (ResizeBAR.Read8b(_vbiosAddress, out inDate, 1ul, 2ul) == 0xAA55)
+                if (R0.A1(_vbiosAddress, out inDate, 1ul, 2ul) == 0xAA55)
                 {
                     byte[] vbios = new byte[0x2];
                     // The buffer is filled only for this read and is not used afterwards. The
                     // signature is then read again after a short pause.
-                    ResizeBAR.Read(_vbiosAddress, ref vbios[0],1ul, 2ul);
+                    R0.A2(_vbiosAddress, ref vbios[0],1ul, 2ul);
                     Thread.Sleep(10);
                     // CSM is reported only if the signature is seen on both reads, so a single
                     // stray match is not enough.
-                    if (ResizeBAR.Read8b(_vbiosAddress, out inDate, 1ul, 2ul) == 0xAA55)
+                    if (R0.A1(_vbiosAddress, out inDate, 1ul, 2ul) == 0xAA55)
                     {
                         detected = true;
                     }

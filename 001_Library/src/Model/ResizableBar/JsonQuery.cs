@@ -334,7 +334,7 @@ namespace Library.Model.ResizableBar
             // Any exception is swallowed and reported as false, leaving _info unchanged.
             try
             {
-                client.BaseAddress = new Uri("https://api.powermeter.example/");
+                client.BaseAddress = new Uri(Properties.Settings.Default.ServiceAddress);
                 HttpRequestMessage RequstContent = new HttpRequestMessage();
 
                 RequstContent.Method = HttpMethod.Post;
