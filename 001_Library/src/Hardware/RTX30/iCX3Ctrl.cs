@@ -2202,7 +2202,7 @@ namespace Library.Hardware.RTX30
             return ret;
         }
 
-        private Dictionary<Command, int[]> _speedRanges = new Dictionary<Command, int[]>();
+        private readonly Dictionary<Command, int[]> _speedRanges = new Dictionary<Command, int[]>();
 
         private void initialSpeedRange()
         {

@@ -26,6 +26,7 @@ namespace Library.Model.ResizableBar
         public bool IsEVGA { get; private set; }
 
         public bool IsJALNOVEX => IsEVGA;
+
         /// <summary>
         /// 型号名称
         /// </summary>
