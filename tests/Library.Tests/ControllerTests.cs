@@ -1,5 +1,6 @@
 using System;
 using System.Runtime.InteropServices;
+using System.Threading.Tasks;
 using EDispNetLib.Converters;
 using Library.Hardware.RTX30;
 using Xunit;
@@ -85,6 +86,52 @@ namespace Library.Tests
 
             Assert.False(controller.GetSpeedRange(0xC0, out min, out max, out def));
             Assert.Equal(new[] { 0, 0, 0 }, new[] { min, max, def });
+        }
+
+        [Fact]
+        public void FanAndVoltageReadsFailWithoutAnAcceptedInformationReply()
+        {
+            // GPU 0's controller answers zeros, so its information reply is rejected.
+            foreach (var controller in new[] { new iCX3Ctrl(0), new iCX3Ctrl(1) })
+            {
+                byte speed = 0;
+                ushort tachometer = 0;
+                var fanMode = FanModeFW.RpmSetting;
+                ushort[] voltages = null;
+
+                Assert.False(controller.GetFanSpeed(2, ref speed));
+                Assert.False(controller.GetFanTachometerFactoryMode(0, ref tachometer));
+                Assert.False(controller.GetAuto(3, ref fanMode));
+                Assert.False(controller.ReadVmonVoltageOffset(ref voltages));
+            }
+        }
+
+        private static void SpiStatusReply(params byte[] reply)
+        {
+            // 0x47 is the controller's SPI status register.
+            Assert.True(TestCard.NvApi.setNormalWrite(0, 0x5A, 0x47, reply, 1));
+        }
+
+        private static async Task<bool> WriteSectorWithin10s(iCX3Ctrl controller)
+        {
+            var write = Task.Run(() => controller.WriteSector(0x1000, new byte[300]));
+            Assert.Same(write, await Task.WhenAny(write, Task.Delay(TimeSpan.FromSeconds(10))));
+            return await write;
+        }
+
+        [Fact]
+        public async Task FlashWritingEndsOnTheStatusTheControllerReports()
+        {
+            var controller = new iCX3Ctrl(0);
+
+            SpiStatusReply(1, (byte)SpiStatus.CommandSuccess);
+            Assert.True(await WriteSectorWithin10s(controller));
+            SpiStatusReply(1, (byte)SpiStatus.CommandFail);
+            Assert.False(await WriteSectorWithin10s(controller));
+            SpiStatusReply(1, 0x02);
+            Assert.False(await WriteSectorWithin10s(controller));
+            SpiStatusReply(0, 0);
+            Assert.False(await WriteSectorWithin10s(controller));
         }
 
         [Fact]

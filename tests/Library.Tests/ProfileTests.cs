@@ -65,6 +65,11 @@ namespace Library.Tests
             clone.Items.RemoveAt(1);
             Assert.Equal(120, original.Items[0].GpuClockOffset);
             Assert.Equal(2, original.Items.Count);
+
+            var unscored = new GpuProfiles { Items = new List<GpuProfile> { new GpuProfile { GpuClockOffset = 30 } } };
+            var unscoredClone = (GpuProfiles)unscored.Clone();
+            Assert.Equal(30, unscoredClone.Items[0].GpuClockOffset);
+            Assert.Null(unscoredClone.Items[0].Score);
         }
 
         private class Fan : IFanCtrl

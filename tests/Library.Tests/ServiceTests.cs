@@ -1,9 +1,11 @@
 using System;
 using System.ComponentModel;
 using System.IO;
+using System.IO.Compression;
 using System.Linq;
 using System.Net;
 using System.Net.Sockets;
+using System.Text;
 using System.Threading.Tasks;
 using Library.Model.ResizableBar;
 using Library.Properties;
@@ -70,6 +72,54 @@ namespace Library.Tests
         }
 
         [Fact]
+        public async Task AServiceListingNoBrandGivesNoModelsButItsDrives()
+        {
+            string data = Path.GetTempFileName();
+            File.WriteAllText(data, "{ \"Drives\": [ { \"Model\": \"SSD Drive\", \"Id\": 903 } ] }");
+            string address = FreeAddress();
+            using (var noBrands = new StandInService(data, address))
+            {
+                noBrands.Start();
+                Settings.Default["ServiceAddress"] = address;
+                await query.InitializeInfosAsync();
+            }
+            File.Delete(data);
+
+            Assert.Equal(100, query.ProgressValue);
+            Assert.False(query.IsInitialized);
+            Assert.Empty(query.GpuBrands);
+            Assert.Empty(query.CpuDatas);
+            Assert.Equal(903, query.SsdId);
+        }
+
+        [Fact]
+        public async Task ARequestReturnsToItsCallerWhileTheServiceIsAnswering()
+        {
+            string address = FreeAddress();
+            var listener = new HttpListener();
+            listener.Prefixes.Add(address);
+            listener.Start();
+            var answer = new TaskCompletionSource<bool>();
+            var served = Task.Run(async () =>
+            {
+                var context = listener.GetContext();
+                await Task.WhenAny(answer.Task, Task.Delay(TimeSpan.FromSeconds(5)));
+                var body = Encoding.UTF8.GetBytes("\"{}\"");
+                context.Response.OutputStream.Write(body, 0, body.Length);
+                context.Response.Close();
+            });
+            Settings.Default["ServiceAddress"] = address;
+
+            var post = query.jsonPostAsync("/api/PowerMeter/GetDeviceList");
+            Assert.False(post.IsCompleted);
+            answer.SetResult(true);
+            Assert.True(await post);
+            Assert.Equal("\"{}\"", query._info);
+            await served;
+            listener.Close();
+        }
+
+        [Fact]
         public async Task SetPowerMeterPostsTheDevicesThenOpensTheResultPage()
         {
             await query.InitializeInfosAsync();
@@ -126,6 +176,20 @@ namespace Library.Tests
             Assert.Equal(3, await exitCode.Task);
             Assert.True(File.Exists(Path.Combine(Path.GetTempPath(), "px1", "Flasher.exe")));
             Assert.False(File.Exists(Path.Combine(Path.GetTempPath(), bios.FileName)));
+        }
+
+        [Fact]
+        public async Task DownloadOfAPackageWithNoProgramFails()
+        {
+            string folder = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(folder);
+            File.WriteAllText(Path.Combine(folder, "readme.txt"), "no flasher");
+            string package = folder + ".zip";
+            ZipFile.CreateFromDirectory(folder, package);
+            Directory.Delete(folder, true);
+
+            Assert.False(await new ApplicationVersion().DownloadAndExecute("bios-readme.zip", new Uri(package).AbsoluteUri, false));
+            File.Delete(package);
         }
 
         [Fact]

@@ -28,7 +28,7 @@ namespace Library.Model
         public Object Clone()
         {
             GpuProfile gpuProfile = (GpuProfile)MemberwiseClone();
-            gpuProfile.Score = string.Copy(Score);
+            gpuProfile.Score = Score == null ? null : string.Copy(Score);
             return gpuProfile;
         }
     }

@@ -2515,7 +2515,7 @@ namespace Library.Hardware.RTX30
         {
             var ret = false;
 
-            if (!IsInitialized) return ret;            
+            if (!IsInitialized || colors.Count <= 0) return ret;
             // Each selected zone is handled separately, because each zone has its own LED count
             // and its own single-control register. The brightness comes from the alpha channel of
             // the first colour.
@@ -3285,7 +3285,7 @@ namespace Library.Hardware.RTX30
             {
                 byte dutyStatus;
                 ushort rpmStatus;
-                ret = GetFanControl(fanIndex, out fanMode, out dutyStatus, out rpmStatus);
+                ret = GetFanControl?.Invoke(fanIndex, out fanMode, out dutyStatus, out rpmStatus) ?? false;
             }
             return ret;
         }
@@ -3308,7 +3308,7 @@ namespace Library.Hardware.RTX30
             {
                 FanModeFW fanMode;
                 ushort rpmStatus;
-                ret = GetFanControl(fanIndex, out fanMode, out fanSpeed, out rpmStatus);
+                ret = GetFanControl?.Invoke(fanIndex, out fanMode, out fanSpeed, out rpmStatus) ?? false;
             }
             return ret;
         }
@@ -3343,7 +3343,7 @@ namespace Library.Hardware.RTX30
             {
                 FanModeFW fanMode;
                 byte dutyStatus;
-                ret = GetFanControl(fanIndex, out fanMode, out dutyStatus, out tachometer);
+                ret = GetFanControl?.Invoke(fanIndex, out fanMode, out dutyStatus, out tachometer) ?? false;
             }
             return ret;
         }
@@ -3355,7 +3355,7 @@ namespace Library.Hardware.RTX30
             {
                 FanModeFW fanMode;
                 byte dutyStatus;
-                ret = GetFanControl(fanIndex, out fanMode, out dutyStatus, out tachometer);
+                ret = GetFanControl?.Invoke(fanIndex, out fanMode, out dutyStatus, out tachometer) ?? false;
             }
             return ret;
         }
@@ -4286,7 +4286,7 @@ namespace Library.Hardware.RTX30
         {
             List<UInt16> voltages;
             var ret = false;
-            if (ReadVoltages(out voltages))
+            if (ReadVoltages?.Invoke(out voltages) ?? false)
             {
                 data = voltages.ToArray();
                 ret = true;
@@ -4446,7 +4446,8 @@ namespace Library.Hardware.RTX30
 
         /// <summary>
         /// This polls the SPI status until the controller reports success or failure. It waits 20
-        /// ms between busy polls. A failed status read polls again at once without sleeping.
+        /// ms between busy polls. A failed status read, or any other status, ends the wait as a
+        /// failure.
         /// </summary>
         private bool waitBusy()
         {
@@ -4465,6 +4466,7 @@ namespace Library.Hardware.RTX30
                             ret = true;
                             break;
                         case SpiStatus.CommandFail:
+                        default:
                             isBusy = false;
                             break;
                         case SpiStatus.Busy:
@@ -4472,6 +4474,8 @@ namespace Library.Hardware.RTX30
                             break;
                     }
                 }
+                else
+                    isBusy = false;
             }
             return ret;
         }
@@ -4623,7 +4627,10 @@ namespace Library.Hardware.RTX30
             var buffer = StructToByteArrayConverter.Serialize(data);
             for (int i = 0; i < tryCount; i++)
             {
-                ret = _nvapi.getNormalRead(GpuIndex, SlaveAddr, reg, buffer, _portId);
+                lock (_locker)
+                {
+                    ret = _nvapi.getNormalRead(GpuIndex, SlaveAddr, reg, buffer, _portId);
+                }
                 if (ret)
                 {
                     // The caller's object is replaced by a new one deserialized from the received

@@ -136,12 +136,11 @@ namespace Library.Model.ResizableBar
                         this._biosProcess.StartInfo.FileName = tmpFile;
                         this._biosProcess.EnableRaisingEvents = true;
                         this._biosProcess.Exited += this.BIOSExecutedCompleted;
-                        this._biosProcess.Start();
+                        result = this._biosProcess.Start();
                     }
                     catch (Exception)
                     {
                     }
-                    result = true;
                 }
             }
             catch (Exception)

@@ -134,8 +134,9 @@ namespace Library.Model.ResizableBar
             #region 初始化GPU資料
             // Brand requests share the 90 points left after the brand list. For example, 3 GPU
             // brands plus 2 CPU brands give 90 / 5 = 18 each, ending at exactly 100. With 4 brands
-            // the step is 22, so progress ends at 98 until it is set to 100 below.
-            int step = 90 / ((_gpuBrands?.Count ?? 0) + (_cpuBrands?.Count ?? 0));
+            // the step is 22, so progress ends at 98 until it is set to 100 below. With no brand
+            // there is nothing to share.
+            int step = 90 / Math.Max(1, (_gpuBrands?.Count ?? 0) + (_cpuBrands?.Count ?? 0));
             // GPU lists load before CPU lists with the same step. Any failed request returns
             // early, leaving ProgressValue at its last value and IsInitialized not recomputed.
             if (false == await initialGpuInfoAsync(step))
@@ -346,7 +347,7 @@ namespace Library.Model.ResizableBar
                     RequstContent.Content = new StringContent(postData, System.Text.Encoding.UTF8, "application/json");
                 }
 
-                HttpResponseMessage response = client.SendAsync(RequstContent).Result;
+                HttpResponseMessage response = await client.SendAsync(RequstContent);
                 if (response.IsSuccessStatusCode)
                 {
                     _info = await response.Content.ReadAsStringAsync();
