@@ -1,4 +1,4 @@
-/* Stand-in for PX1x64, the native library behind Library.Hardware.R0 that reads physical memory.
+/* Stand-in for PX1x64, the native library behind Library.Hardware.PhysicalMemory that reads physical memory.
  * A plain stand-in: its "memory" is the file that the environment variable PX1X64_MEMORY names,
  * byte for byte from address 0; no file, or a read past its end, gives zeros. */
 #include <stdint.h>

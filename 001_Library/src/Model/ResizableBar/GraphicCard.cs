@@ -420,23 +420,23 @@ namespace Library.Model.ResizableBar
         {
             bool detected = false;
 
-            byte inDate =0;
+            byte buffer =0;
             try
             {
 
                 // 0xC0000 is the legacy video option ROM area, and 0xAA55 is the standard option
                 // ROM signature. A signature there suggests the card was started in legacy (CSM)
                 // mode.
-                if (R0.A1(_vbiosAddress, out inDate, 1ul, 2ul) == 0xAA55)
+                if (PhysicalMemory.ReadValue(_vbiosAddress, out buffer, 1ul, 2ul) == 0xAA55)
                 {
                     byte[] vbios = new byte[0x2];
                     // The buffer is filled only for this read and is not used afterwards. The
                     // signature is then read again after a short pause.
-                    R0.A2(_vbiosAddress, ref vbios[0],1ul, 2ul);
+                    PhysicalMemory.Read(_vbiosAddress, ref vbios[0],1ul, 2ul);
                     Thread.Sleep(10);
                     // CSM is reported only if the signature is seen on both reads, so a single
                     // stray match is not enough.
-                    if (R0.A1(_vbiosAddress, out inDate, 1ul, 2ul) == 0xAA55)
+                    if (PhysicalMemory.ReadValue(_vbiosAddress, out buffer, 1ul, 2ul) == 0xAA55)
                     {
                         detected = true;
                     }
