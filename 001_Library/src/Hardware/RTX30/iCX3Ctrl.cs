@@ -122,7 +122,7 @@ namespace Library.Hardware.RTX30
         #region Flash Address and Size
         private const int MAX_LED_ZONE = 4;
         private const int MAX_FAN = 4;
-        private const int MAX_ANIMAION = 9;
+        private const int MAX_ANIMATION = 9;
         private const int MAX_PICTURE = 16;
         private const int MAX_DISPLAY_ID = 16;
 
@@ -390,11 +390,11 @@ namespace Library.Hardware.RTX30
 
         public delegate bool GetAllThermistorOffsetTemperatureFunc(out float[] temps);
 
-        private bool GetAllThermistorOffsetTemperatureOriginal(out float[] ThermsitorTemperatures)
+        private bool GetAllThermistorOffsetTemperatureOriginal(out float[] thermistorTemperatures)
         {
             bool ret = false;
             var command = Command.AllThermistorOffsetTemperature;                        
-            ThermsitorTemperatures = new float[9];
+            thermistorTemperatures = new float[9];
             if (!IsInitialized) return ret;
             var request = new AllThermistorOffsetTemperatureProtocol();
             ret = NormalRead((byte)command, ref request);
@@ -402,7 +402,7 @@ namespace Library.Hardware.RTX30
             if (ret && request.Length == Marshal.SizeOf(typeof(AllThermistorOffsetTemperatureProtocol)) - 1)
             {
                 // The raw values are tenths of a degree, so 253 becomes 25.3.
-                for (int i = 0; i < ThermsitorTemperatures.Length; i++) ThermsitorTemperatures[i] = (float)(request.Data[i] / 10.0);
+                for (int i = 0; i < thermistorTemperatures.Length; i++) thermistorTemperatures[i] = (float)(request.Data[i] / 10.0);
             }
             return ret;
         }
@@ -428,29 +428,29 @@ namespace Library.Hardware.RTX30
 
                     for (int i = 0; i < Data.Length; i++)
                     {
-                        bytesum += (byte)(Data[i] / WriteDataSize);
-                        bytesum += (byte)(Data[i] % WriteDataSize);
+                        bytesum += (byte)(Data[i] / 0x100);
+                        bytesum += (byte)(Data[i] % 0x100);
                     }
 
                     bytesum += Checksum;
 
-                    return bytesum == (byte)0x00;
+                    return bytesum == 0x00;
                 }
             }
         }
 
-        private bool GetAllThermistorOffsetTemperatureChecksum(out float[] ThermsitorTemperatures)
+        private bool GetAllThermistorOffsetTemperatureChecksum(out float[] thermistorTemperatures)
         {
             bool ret = false;
             var command = Command.AllThermistorOffsetTemperatureChecksum;
-            ThermsitorTemperatures = new float[9];
+            thermistorTemperatures = new float[9];
             if (!IsInitialized) return ret;
             var request = new AllThermistorOffsetTemperatureChecksumProtocol();
             ret = NormalRead((byte)command, ref request);
 
             if (ret && request.Length == Marshal.SizeOf(typeof(AllThermistorOffsetTemperatureChecksumProtocol)) - 1 && request.IsVerified)
             {
-                for (int i = 0; i < ThermsitorTemperatures.Length; i++) ThermsitorTemperatures[i] = (float)(request.Data[i] / 10.0);
+                for (int i = 0; i < thermistorTemperatures.Length; i++) thermistorTemperatures[i] = (float)(request.Data[i] / 10.0);
             }
             return ret;
         }
@@ -501,14 +501,14 @@ namespace Library.Hardware.RTX30
                 {
                     byte bytesum = 0x00;
                     bytesum += (byte)FanMode;
-                    bytesum += (byte)(RpmOffset / WriteDataSize);
-                    bytesum += (byte)(RpmOffset % WriteDataSize);
-                    bytesum += (byte)Duty;
-                    bytesum += (byte)DutyStatus;
-                    bytesum += (byte)(RpmStatus / WriteDataSize);
-                    bytesum += (byte)(RpmStatus % WriteDataSize);                    
+                    bytesum += (byte)(RpmOffset / 0x100);
+                    bytesum += (byte)(RpmOffset % 0x100);
+                    bytesum += Duty;
+                    bytesum += DutyStatus;
+                    bytesum += (byte)(RpmStatus / 0x100);
+                    bytesum += (byte)(RpmStatus % 0x100);                    
                     bytesum += Checksum;
-                    return bytesum == (byte)0x00;
+                    return bytesum == 0x00;
                 }
             }
         }
@@ -1076,7 +1076,7 @@ namespace Library.Hardware.RTX30
             public Test12vAlertLed(byte testMode, byte pcie12V, byte pin6_12V, byte pin81_12V, byte pin82_12V)
             {
                 // The hardcoded 5 counts the five flag bytes after Length.
-                Length = (byte)(5);
+                Length = 5;
                 TestModeFlag = testMode;
                 PCIE12V = pcie12V;
                 PIN6_12V = pin6_12V;
@@ -1124,13 +1124,13 @@ namespace Library.Hardware.RTX30
 
                     for (int i = 0; i < Voltages.Length; i++)
                     {
-                        bytesum += (byte)(Voltages[i] / WriteDataSize);
-                        bytesum += (byte)(Voltages[i] % WriteDataSize);
+                        bytesum += (byte)(Voltages[i] / 0x100);
+                        bytesum += (byte)(Voltages[i] % 0x100);
                     }
 
                     bytesum += Checksum;
 
-                    return bytesum == (byte)0x00;
+                    return bytesum == 0x00;
                 }
             }
         }
@@ -1159,12 +1159,12 @@ namespace Library.Hardware.RTX30
                 {
                     var bytesum = (byte)0x00;
 
-                    bytesum += (byte)(Temp / WriteDataSize);
-                    bytesum += (byte)(Temp % WriteDataSize);
+                    bytesum += (byte)(Temp / 0x100);
+                    bytesum += (byte)(Temp % 0x100);
 
                     bytesum += Checksum;
 
-                    return bytesum == (byte)0x00;
+                    return bytesum == 0x00;
                 }
             }
         }
@@ -1195,7 +1195,7 @@ namespace Library.Hardware.RTX30
         {
             public byte Length;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
-            public ushort[] ChannelShout;
+            public ushort[] ChannelShunt;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
             public ushort[] ChannelBus;
         }
@@ -1205,7 +1205,7 @@ namespace Library.Hardware.RTX30
         {
             public byte Length;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
-            public ushort[] ChannelShoutVoltage;
+            public ushort[] ChannelShuntVoltage;
             [MarshalAs(UnmanagedType.ByValArray, SizeConst = 3)]
             public ushort[] ChannelBusVoltage;
 
@@ -1216,19 +1216,19 @@ namespace Library.Hardware.RTX30
                 get
                 {
                     var bytesum = (byte)0x00;
-                    for (int i = 0; i < ChannelShoutVoltage.Length; i++)
+                    for (int i = 0; i < ChannelShuntVoltage.Length; i++)
                     {
-                        bytesum += (byte)(ChannelShoutVoltage[i] / WriteDataSize);
-                        bytesum += (byte)(ChannelShoutVoltage[i] % WriteDataSize);
+                        bytesum += (byte)(ChannelShuntVoltage[i] / 0x100);
+                        bytesum += (byte)(ChannelShuntVoltage[i] % 0x100);
                     }
                     for (int i = 0; i < ChannelBusVoltage.Length; i++)
                     {
-                        bytesum += (byte)(ChannelBusVoltage[i] / WriteDataSize);
-                        bytesum += (byte)(ChannelBusVoltage[i] % WriteDataSize);
+                        bytesum += (byte)(ChannelBusVoltage[i] / 0x100);
+                        bytesum += (byte)(ChannelBusVoltage[i] % 0x100);
                     }
                     bytesum += Checksum;
 
-                    return bytesum == (byte)0x00;
+                    return bytesum == 0x00;
                 }
             }
         }
@@ -1249,18 +1249,18 @@ namespace Library.Hardware.RTX30
                 {
                     var bytesum = (byte)0x00;
 
-                    bytesum += (byte)(ch1Watt / WriteDataSize);
-                    bytesum += (byte)(ch1Watt % WriteDataSize);
+                    bytesum += (byte)(ch1Watt / 0x100);
+                    bytesum += (byte)(ch1Watt % 0x100);
 
-                    bytesum += (byte)(ch2Watt / WriteDataSize);
-                    bytesum += (byte)(ch2Watt % WriteDataSize);
+                    bytesum += (byte)(ch2Watt / 0x100);
+                    bytesum += (byte)(ch2Watt % 0x100);
 
-                    bytesum += (byte)(ch3Watt / WriteDataSize);
-                    bytesum += (byte)(ch3Watt % WriteDataSize);
+                    bytesum += (byte)(ch3Watt / 0x100);
+                    bytesum += (byte)(ch3Watt % 0x100);
 
                     bytesum += Checksum;
 
-                    return bytesum == (byte)0x00;
+                    return bytesum == 0x00;
                 }
             }
         }
@@ -1283,24 +1283,24 @@ namespace Library.Hardware.RTX30
                 {
                     var bytesum = (byte)0x00;
 
-                    bytesum += (byte)(EXT8pin_1Watt / WriteDataSize);
-                    bytesum += (byte)(EXT8pin_1Watt % WriteDataSize);
+                    bytesum += (byte)(EXT8pin_1Watt / 0x100);
+                    bytesum += (byte)(EXT8pin_1Watt % 0x100);
 
-                    bytesum += (byte)(EXT8pin_2Watt / WriteDataSize);
-                    bytesum += (byte)(EXT8pin_2Watt % WriteDataSize);
+                    bytesum += (byte)(EXT8pin_2Watt / 0x100);
+                    bytesum += (byte)(EXT8pin_2Watt % 0x100);
 
-                    bytesum += (byte)(F12V_FWatt / WriteDataSize);
-                    bytesum += (byte)(F12V_FWatt % WriteDataSize);
+                    bytesum += (byte)(F12V_FWatt / 0x100);
+                    bytesum += (byte)(F12V_FWatt % 0x100);
 
-                    bytesum += (byte)(EXT8pin_3Watt / WriteDataSize);
-                    bytesum += (byte)(EXT8pin_3Watt % WriteDataSize);
+                    bytesum += (byte)(EXT8pin_3Watt / 0x100);
+                    bytesum += (byte)(EXT8pin_3Watt % 0x100);
 
-                    bytesum += (byte)(TotalWatt / WriteDataSize);
-                    bytesum += (byte)(TotalWatt % WriteDataSize);
+                    bytesum += (byte)(TotalWatt / 0x100);
+                    bytesum += (byte)(TotalWatt % 0x100);
 
                     bytesum += Checksum;
 
-                    return bytesum == (byte)0x00;
+                    return bytesum == 0x00;
                 }
             }
         }
@@ -1327,7 +1327,7 @@ namespace Library.Hardware.RTX30
         /// the speed table set up. If any stage fails, IsInitialized stays false, and every public
         /// call after that returns false.
         /// </summary>
-        public iCX3Ctrl(uint gpuIndex, byte slaveAddr = (byte)0x5A, Int32 portId = 1)
+        public iCX3Ctrl(uint gpuIndex, byte slaveAddr = 0x5A, Int32 portId = 1)
         {
             _nvapi = NvApi.Instance;
 
@@ -1366,14 +1366,10 @@ namespace Library.Hardware.RTX30
             SlaveAddr = slaveAddr;
             if (IsInitialized)
             {
-                var slaveAddress = (byte)0x00;
-                var productID = ProductID.Unknown;
-                var majorVersion = (byte)0x00;
-                var minorVersion = (byte)0x00;
                 // ReadInformation also calls Patch, and Patch installs the function delegates that
                 // match the product and firmware. Those delegates are assigned nowhere else, so
                 // they stay null until a ReadInformation call succeeds.
-                IsInitialized = ReadInformation(out slaveAddress, out productID, out majorVersion, out minorVersion);
+                IsInitialized = ReadInformation(out _, out _, out _, out _);
 
                 if (IsInitialized) 
                 {
@@ -2022,7 +2018,7 @@ namespace Library.Hardware.RTX30
                     // The write is retried only when SetFlashData itself fails. A checksum
                     // mismatch or a failed checksum read ends the whole update at once, because
                     // the block may already be partly written.
-                    for (int retry = 0; retry < 100; retry++)
+                    for (int retry = 0; retry < _tryCount; retry++)
                     {
                         if (SetFlashData(buffers))
                         {
@@ -2115,8 +2111,7 @@ namespace Library.Hardware.RTX30
 
             if (ret)
             {
-                // RETRY_COUNT is used here as a 10 ms pause.
-                Thread.Sleep(RETRY_COUNT);
+                Thread.Sleep(10);
             }
             return ret;
         }
@@ -2156,7 +2151,7 @@ namespace Library.Hardware.RTX30
 
                 if (ret)
                 {
-                    Thread.Sleep(RETRY_COUNT);
+                    Thread.Sleep(10);
                 }
             }
 
@@ -2176,7 +2171,7 @@ namespace Library.Hardware.RTX30
 
             if (ret)
             {
-                Thread.Sleep(RETRY_COUNT);
+                Thread.Sleep(10);
             }
             return ret;
         }
@@ -2239,17 +2234,16 @@ namespace Library.Hardware.RTX30
 
             if (cycle == def)
             {
-                speed = (int)(50.0f);
+                speed = 50;
             }
             else if (cycle < def)
             {
-                // The division here is integer division, done before the float cast, so any
-                // fraction is dropped.
-                speed = (int)((float)((cycle - 2 * def + min) * 50 / (min - def)));
+                // The division here is integer division, so any fraction is dropped.
+                speed = (cycle - 2 * def + min) * 50 / (min - def);
             }
             else
             {
-                speed = (int)((float)((max - cycle) * 50 / (max - def)));
+                speed = (max - cycle) * 50 / (max - def);
             }
 
             // Cycle times outside min to max would give results outside 0 to 100, so the result is
@@ -2329,8 +2323,8 @@ namespace Library.Hardware.RTX30
 
             // The mode block always carries all four zones. Zones that are not selected get NOP
             // and a length of 255, so a write aimed at one zone still sends a complete record.
-            var modes = new LEDLightEffectMode[4];
-            var modeLengths = new byte[4];
+            var modes = new LEDLightEffectMode[MAX_LED_ZONE];
+            var modeLengths = new byte[MAX_LED_ZONE];
             for (int i = 0; i < MAX_LED_ZONE; i++)
             {
                 var cz = (LedZone)(1 << i);
@@ -2393,8 +2387,8 @@ namespace Library.Hardware.RTX30
             if (!IsInitialized)
                 return ret;
 
-            var modes = new LEDLightEffectMode[4];
-            var modeLengths = new byte[4];
+            var modes = new LEDLightEffectMode[MAX_LED_ZONE];
+            var modeLengths = new byte[MAX_LED_ZONE];
             // Here every mode is NOP, so only the lengths are meant to change. Zones that are not
             // selected get 255, the same filler that SetLedMode uses.
             for (int i = 0; i < MAX_LED_ZONE; i++)
@@ -2560,8 +2554,7 @@ namespace Library.Hardware.RTX30
         private List<Color> ExpandColors(List<Color> colors, int len)
         {
             List<Color> expands = new List<Color>();
-            // RETRY_COUNT (10) is used here as the LED-count threshold.
-            if (len < RETRY_COUNT || colors.Count == 1)
+            if (len < 10 || colors.Count == 1)
             {
                 for (int i = 0; i < len; i++) expands.Add(colors[0]);
             }
@@ -2769,7 +2762,7 @@ namespace Library.Hardware.RTX30
                 return ret;
 
             // At least seven colours are required, matching the seven slots of PulseProtocol.
-            if (colors.Count < 7)
+            if (colors.Count < PulseColorMax)
                 return ret;
 
             var cycleTime = getCycleTime(speed, PulseMin, PulseMax, PulseDef);
@@ -3036,7 +3029,7 @@ namespace Library.Hardware.RTX30
             if (!IsInitialized)
                 return ret;
 
-            if (colors.Count < 7)
+            if (colors.Count < ColorStackColorMax)
                 return ret;
 
             var cycleTime = getCycleTime(speed, ColorStackMin, ColorStackMax, ColorStackDef);
@@ -3125,7 +3118,7 @@ namespace Library.Hardware.RTX30
             if (!IsInitialized)
                 return ret;
 
-            var lengths = new byte[4];
+            var lengths = new byte[MAX_LED_ZONE];
             for (int i = 0; i < MAX_LED_ZONE; i++)
             {
                 var cz = (LedZone)(1 << i);
@@ -3165,7 +3158,7 @@ namespace Library.Hardware.RTX30
                 case LedZone.TopView:
                     if (colors.Count > TOP_LED_MAX) return ret;
                     var requestTop = new SingleControlTopProtocol(brightness, colors.ToArray());
-                    ret = NormalWrite((byte)(command), requestTop);
+                    ret = NormalWrite((byte)command, requestTop);
                     if (ret) WaitCommand();
                     break;
 
@@ -3253,7 +3246,7 @@ namespace Library.Hardware.RTX30
 
             var command = Command.ColorStackDirection;
 
-            var directions = new Direction[4];
+            var directions = new Direction[MAX_LED_ZONE];
             for (int i = 0; i < MAX_LED_ZONE; i++)
             {
                 var cz = (LedZone)(1 << i);
@@ -3411,7 +3404,7 @@ namespace Library.Hardware.RTX30
             if (!IsInitialized) return ret;
 
             // Page writes must start on a 256-byte boundary and carry exactly 256 bytes.
-            if ((address % 256) != 0)
+            if ((address % WriteDataSize) != 0)
             {
                 return ret;
             }
@@ -3438,7 +3431,7 @@ namespace Library.Hardware.RTX30
 
             if (!IsInitialized)
                 return ret;
-            if ((address % 256) != 0)
+            if ((address % WriteDataSize) != 0)
             {
                 return ret;
             }
@@ -3563,13 +3556,13 @@ namespace Library.Hardware.RTX30
             // The value 0x01 on the command register asks for the version. The answer is read from
             // the data register after 50 ms.
             var request = new OneCommandProtocol(0x01);
-            ret = NormalWrite((byte)(Command.SpiFlashCommand), request);
+            ret = NormalWrite((byte)Command.SpiFlashCommand, request);
 
             if (ret)
             {
                 Thread.Sleep(50);
                 request = new OneCommandProtocol();
-                ret = NormalRead((byte)(Command.SpiFlashData), ref request);
+                ret = NormalRead((byte)Command.SpiFlashData, ref request);
                 if (ret)
                 {
                     version = request.Data;
@@ -3588,12 +3581,12 @@ namespace Library.Hardware.RTX30
             // The version is written to the data register first. Command 0x00 then stores it, so
             // the data must already be there when the command arrives.
             var request = new OneCommandProtocol(version);
-            ret = NormalWrite((byte)(Command.SpiFlashData), request);
+            ret = NormalWrite((byte)Command.SpiFlashData, request);
 
             if (ret)
             {
                 request = new OneCommandProtocol(0x00);
-                ret = NormalWrite((byte)(Command.SpiFlashCommand), request);
+                ret = NormalWrite((byte)Command.SpiFlashCommand, request);
 
                 if (ret)
                 {
@@ -3660,7 +3653,7 @@ namespace Library.Hardware.RTX30
 
             if (ret)
             {
-                isReverse = (request.Data == 0x01) ? true : false;
+                isReverse = request.Data == 0x01;
             }
 
             return ret;
@@ -3714,8 +3707,8 @@ namespace Library.Hardware.RTX30
 
             // The list is padded with NoAnimation up to 9 entries, and entries beyond 9 are
             // dropped. The record always carries every slot.
-            var objs = new AnimationMode[MAX_ANIMAION];
-            for (int i = 0; i < MAX_ANIMAION; i++)
+            var objs = new AnimationMode[MAX_ANIMATION];
+            for (int i = 0; i < MAX_ANIMATION; i++)
             {
                 if (modes.Count > i)
                 {
@@ -3750,7 +3743,7 @@ namespace Library.Hardware.RTX30
 
             if (ret)
             {
-                Thread.Sleep(RETRY_COUNT);
+                Thread.Sleep(10);
             }
 
             var request = new ThreeCommandProtocol();
@@ -3761,7 +3754,7 @@ namespace Library.Hardware.RTX30
                 var datas = request.Data;
                 for (int i = 0; i < datas.Length; i++)
                 {
-                    useds.Add((datas[i] == 0x01) ? true : false);
+                    useds.Add(datas[i] == 0x01);
                 }
             }
             else
@@ -3865,7 +3858,7 @@ namespace Library.Hardware.RTX30
 
             if (ret)
             {
-                Thread.Sleep(RETRY_COUNT);
+                Thread.Sleep(10);
             }
 
             var request = new EightCommandProtocol();
@@ -3876,7 +3869,7 @@ namespace Library.Hardware.RTX30
                 var datas = request.Data;
                 for (int i = 0; i < datas.Length; i++)
                 {
-                    useds.Add((datas[i] == 0x01) ? true : false);
+                    useds.Add(datas[i] == 0x01);
                 }
             }
             else
@@ -4185,7 +4178,7 @@ namespace Library.Hardware.RTX30
             return ret;
         }
 
-        public bool GetReadAN3221Step(UInt32 address, ref UInt16 ch1Short, ref UInt16 ch2Short, ref UInt16 ch3Short, ref UInt16 ch1Bus, ref UInt16 ch2Bus, ref UInt16 ch3Bus)
+        public bool GetReadAN3221Step(UInt32 address, ref UInt16 ch1Shunt, ref UInt16 ch2Shunt, ref UInt16 ch3Shunt, ref UInt16 ch1Bus, ref UInt16 ch2Bus, ref UInt16 ch3Bus)
         {
             var command = (byte)0;
             // Sensor 1 uses INA3221_1Step and sensor 2 uses INA3221_2Step.
@@ -4196,13 +4189,13 @@ namespace Library.Hardware.RTX30
             }
 
             var request = new ReadINA3221Step();
-            var ret = NormalRead((byte)command, ref request);
+            var ret = NormalRead(command, ref request);
 
             if (ret)
             {
-                ch1Short = request.ChannelShout[0];
-                ch2Short = request.ChannelShout[1];
-                ch3Short = request.ChannelShout[2];
+                ch1Shunt = request.ChannelShunt[0];
+                ch2Shunt = request.ChannelShunt[1];
+                ch3Shunt = request.ChannelShunt[2];
 
                 ch1Bus = request.ChannelBus[0];
                 ch2Bus = request.ChannelBus[1];
@@ -4224,13 +4217,13 @@ namespace Library.Hardware.RTX30
             }
 
             var request = new ReadINA3221Voltage();
-            var ret = NormalRead((byte)command, ref request);
+            var ret = NormalRead(command, ref request);
 
             if (ret && request.IsVerified)
             {
-                ch1Voltage = request.ChannelShoutVoltage[0];
-                ch2Voltage = request.ChannelShoutVoltage[1];
-                ch3Voltage = request.ChannelShoutVoltage[2];
+                ch1Voltage = request.ChannelShuntVoltage[0];
+                ch2Voltage = request.ChannelShuntVoltage[1];
+                ch3Voltage = request.ChannelShuntVoltage[2];
 
                 ch1BusVoltage = request.ChannelBusVoltage[0];
                 ch2BusVoltage = request.ChannelBusVoltage[1];
@@ -4251,7 +4244,7 @@ namespace Library.Hardware.RTX30
             }
 
             var request = new ReadINA3221Watt();
-            var ret = NormalRead((byte)command, ref request);
+            var ret = NormalRead(command, ref request);
 
             if (ret && request.IsVerified)
             {
@@ -4303,10 +4296,10 @@ namespace Library.Hardware.RTX30
             {
                 // The status is reversed here: a byte of 0x01 gives false, and any other value
                 // gives true.
-                pcie12V = request.PCIE12V == 0x01 ? false : true;
-                pin6_12V = request.PIN6_12V == 0x01 ? false : true;
-                pin81_12V = request.PIN81_12V == 0x01 ? false : true;
-                pin82_12V = request.PIN82_12V == 0x01 ? false : true;
+                pcie12V = request.PCIE12V != (byte)Test12Led.Get12VStatusGood;
+                pin6_12V = request.PIN6_12V != (byte)Test12Led.Get12VStatusGood;
+                pin81_12V = request.PIN81_12V != (byte)Test12Led.Get12VStatusGood;
+                pin82_12V = request.PIN82_12V != (byte)Test12Led.Get12VStatusGood;
             }
             return ret;
         }
@@ -4319,24 +4312,23 @@ namespace Library.Hardware.RTX30
             if (ret)
             {
                 // Here a byte of 0x01 means true, the opposite of GetPowerStatus.
-                mode = request.TestModeFlag == 0x01 ? true : false;
-                pcie = request.PCIE12V == 0x01 ? true : false;
-                pin6 = request.PIN6_12V == 0x01 ? true : false;
-                pin81 = request.PIN81_12V == 0x01 ? true : false;
-                pin82 = request.PIN82_12V == 0x01 ? true : false;
+                mode = request.TestModeFlag == (byte)Test12Led.EnterTestMode;
+                pcie = request.PCIE12V == (byte)Test12Led.LEDON;
+                pin6 = request.PIN6_12V == (byte)Test12Led.LEDON;
+                pin81 = request.PIN81_12V == (byte)Test12Led.LEDON;
+                pin82 = request.PIN82_12V == (byte)Test12Led.LEDON;
             }
             return ret;
         }
 
         public bool SetTest12VAlertLED(bool mode, bool pcie, bool pin6, bool pin81, bool pin82)
         {
-            var m = mode == true ? (byte)0x01 : (byte)0x00;
-            var v1 = pcie == true ? (byte)0x01 : (byte)0x00;
-            var v2 = pin6 == true ? (byte)0x01 : (byte)0x00;
-            var v3 = pin81 == true ? (byte)0x01 : (byte)0x00;
-            var v4 = pin82 == true ? (byte)0x01 : (byte)0x00;
-
-            var request = new Test12vAlertLed(m, v1, v2, v3, v4);
+            var request = new Test12vAlertLed(
+                (byte)(mode ? Test12Led.EnterTestMode : Test12Led.LeaveTestMode),
+                (byte)(pcie ? Test12Led.LEDON : Test12Led.LEDOFF),
+                (byte)(pin6 ? Test12Led.LEDON : Test12Led.LEDOFF),
+                (byte)(pin81 ? Test12Led.LEDON : Test12Led.LEDOFF),
+                (byte)(pin82 ? Test12Led.LEDON : Test12Led.LEDOFF));
             return NormalWrite((byte)Command.TestPower12VAlertLED, request);
         }
 
@@ -4393,8 +4385,7 @@ namespace Library.Hardware.RTX30
             int remainNum = chunk.Length;
             for (int i = 0; remainNum > 0; i++, remainNum -= WriteDataSize)
             {
-                byte[] dataTemp = null;
-                dataTemp = new byte[WriteDataSize];
+                byte[] dataTemp = new byte[WriteDataSize];
                 int len = (remainNum >= WriteDataSize) ? WriteDataSize : remainNum;
                 Array.Copy(chunk, i * WriteDataSize, dataTemp, 0, len);
                 List<byte> dataList = new List<byte>(dataTemp);
@@ -4417,8 +4408,7 @@ namespace Library.Hardware.RTX30
                         return false;
                 }
 
-                // Each page advances the address by 256 bytes, which is WriteDataSize.
-                adrWrite += 0x00000100;
+                adrWrite += WriteDataSize;
             }
 
             return true;
@@ -4567,8 +4557,7 @@ namespace Library.Hardware.RTX30
                 return ret;
             }
 
-            var tryCount = 100;
-            for (int i = 0; i < tryCount; i++)
+            for (int i = 0; i < _tryCount; i++)
             {
                 var buffer = new byte[1];
                 lock (_locker)
@@ -4593,7 +4582,7 @@ namespace Library.Hardware.RTX30
                 return ret;
             }
 
-            var count = bRetry ? 100 : 1;
+            var count = bRetry ? _tryCount : 1;
             for (int i = 0; i < count; i++)
             {
                 var buffer = new byte[] { data };
@@ -4623,9 +4612,8 @@ namespace Library.Hardware.RTX30
                 return ret;
             }
 
-            var tryCount = 5;
             var buffer = StructToByteArrayConverter.Serialize(data);
-            for (int i = 0; i < tryCount; i++)
+            for (int i = 0; i < _tryCountRead; i++)
             {
                 lock (_locker)
                 {
@@ -4656,7 +4644,7 @@ namespace Library.Hardware.RTX30
                 return ret;
             }
 
-            var count = bRetry ? 100 : 1;
+            var count = bRetry ? _tryCount : 1;
             for (int i = 0; i < count; i++)
             {
 
