@@ -22,8 +22,8 @@ namespace Library.Model
         enum Reg : byte
         {
             ProtectBit = 14,
-            FlactionAction = 31,
-            FlactionActionNV = 35,
+            FlashAction = 31,
+            FlashActionNV = 35,
         }
 
         private uint              gpuIndex;
@@ -36,7 +36,7 @@ namespace Library.Model
         {
             this.gpuIndex = gpuIndex;
             this.gpuCount = _nvapi.GpuCount;
-            this.SlaveAddr = (byte)slaveAddr;
+            this.SlaveAddr = slaveAddr;
             this.portId = portId;
         }
 
@@ -60,7 +60,7 @@ namespace Library.Model
                 byte[] arrData = new byte[1];
 
                 lock (locker)
-                    bRet = _nvapi.getNormalRead((uint)gpuIndex, this.SlaveAddr, reg, arrData, portId);
+                    bRet = _nvapi.getNormalRead(gpuIndex, this.SlaveAddr, reg, arrData, portId);
 
                 if (bRet == true)
                 {
@@ -89,7 +89,7 @@ namespace Library.Model
                 byte[] arrData = new byte[] { data };
 
                 lock (locker)
-                    bRet = _nvapi.setNormalWrite((uint)gpuIndex, this.SlaveAddr, reg, arrData, portId);
+                    bRet = _nvapi.setNormalWrite(gpuIndex, this.SlaveAddr, reg, arrData, portId);
                 
                 
                 if (bRet == true)
@@ -133,13 +133,13 @@ namespace Library.Model
             bool bRet = true;
             if (enable == true)
             {
-                bRet &= NormalWrite((byte)Reg.FlactionAction, (byte)Data.ApplyToFWFlash, false);
-                bRet &= NormalWrite((byte)Reg.FlactionActionNV, (byte)Data.ApplyToFWFlash, false);
+                bRet &= NormalWrite((byte)Reg.FlashAction, (byte)Data.ApplyToFWFlash, false);
+                bRet &= NormalWrite((byte)Reg.FlashActionNV, (byte)Data.ApplyToFWFlash, false);
             }
             else
             {
-                bRet &= NormalWrite((byte)Reg.FlactionAction, (byte)Data.FWFlashReloadToDefault, false);
-                bRet &= NormalWrite((byte)Reg.FlactionActionNV, (byte)Data.FWFlashReloadToDefault, false);
+                bRet &= NormalWrite((byte)Reg.FlashAction, (byte)Data.FWFlashReloadToDefault, false);
+                bRet &= NormalWrite((byte)Reg.FlashActionNV, (byte)Data.FWFlashReloadToDefault, false);
             }
             return bRet;
         }

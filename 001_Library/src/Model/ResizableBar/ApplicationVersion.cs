@@ -67,12 +67,12 @@ namespace Library.Model.ResizableBar
             string serviceUrlPath = "/API/Application/GetVersion";
             string queryDataJsonText = JsonConvert.SerializeObject(_applicationVersionQuery);
             bool isSucceeded = await this._query.jsonPostAsync(serviceUrlPath, queryDataJsonText);
-            BIOSVersions bIOSVersions = null;
+            BIOSVersions biosVersions = null;
             if (isSucceeded && this._query._info.Length > 0)
             {
-                this.infoToInfoDatas(this._query._info, out bIOSVersions);
+                this.infoToInfoDatas(this._query._info, out biosVersions);
             }
-            return bIOSVersions;
+            return biosVersions;
         }
 
         public async Task<bool> DownloadAndExecute(string filename, string url, bool isConfidential, Action<int> completedCallback = null)

@@ -483,7 +483,7 @@ namespace Library.Model.ResizableBar
             {
                 if (key.SSID == ssid)
                 {
-                    list.Add(key.Catetory);
+                    list.Add(key.Category);
                 }
             }
             return list;
@@ -536,17 +536,17 @@ namespace Library.Model.ResizableBar
         {
             public ushort SSID { get; set; }
 
-            public BIOS_CATEGORY Catetory { get; set; }
+            public BIOS_CATEGORY Category { get; set; }
 
-            public Key(ushort ssid, BIOS_CATEGORY catetory)
+            public Key(ushort ssid, BIOS_CATEGORY category)
             {
                 SSID = ssid;
-                Catetory = catetory;
+                Category = category;
             }
 
             public bool Equals(Key other)
             {
-                return SSID == other.SSID && Catetory == other.Catetory;
+                return SSID == other.SSID && Category == other.Category;
             }
         }
 

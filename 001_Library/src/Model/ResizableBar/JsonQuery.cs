@@ -336,18 +336,18 @@ namespace Library.Model.ResizableBar
             try
             {
                 client.BaseAddress = new Uri(Properties.Settings.Default.ServiceAddress);
-                HttpRequestMessage RequstContent = new HttpRequestMessage();
+                HttpRequestMessage request = new HttpRequestMessage();
 
-                RequstContent.Method = HttpMethod.Post;
-                RequstContent.RequestUri = new Uri(api, UriKind.Relative);
-                RequstContent.Headers.Add("clientKey", "YOUR_CLIENT_KEY");
-                RequstContent.Headers.Add("token", "*");
+                request.Method = HttpMethod.Post;
+                request.RequestUri = new Uri(api, UriKind.Relative);
+                request.Headers.Add("clientKey", "YOUR_CLIENT_KEY");
+                request.Headers.Add("token", "*");
                 if(postData != null)
                 {
-                    RequstContent.Content = new StringContent(postData, System.Text.Encoding.UTF8, "application/json");
+                    request.Content = new StringContent(postData, System.Text.Encoding.UTF8, "application/json");
                 }
 
-                HttpResponseMessage response = await client.SendAsync(RequstContent);
+                HttpResponseMessage response = await client.SendAsync(request);
                 if (response.IsSuccessStatusCode)
                 {
                     _info = await response.Content.ReadAsStringAsync();
