@@ -1352,13 +1352,13 @@ namespace Library.Hardware.RTX30
             // false.
             if (_nvapi.IsInitialized && (gpuIndex < _gpuCount))
             {
-                var pceDeviceId = 0U;
-                var pceSubSystemId = 0U;
-                var extDeviceId = 0U;
+                var pciDeviceId = 0U;
+                var pciSubSystemId = 0U;
                 var revisionId = 0U;
-                _nvapi.getPCIIdentifiers(gpuIndex, ref pceDeviceId, ref pceSubSystemId, ref extDeviceId, ref revisionId);
+                var extDeviceId = 0U;
+                _nvapi.getPCIIdentifiers(gpuIndex, ref pciDeviceId, ref pciSubSystemId, ref revisionId, ref extDeviceId);
                 // Only the low 16 bits of the subsystem ID are compared.
-                IsInitialized = ((pceSubSystemId & 0xFFFF) == 0x3842);
+                IsInitialized = ((pciSubSystemId & 0xFFFF) == 0x3842);
             }
 
             // SlaveAddr has to be set before the first bus access, because every read and write
